@@ -95,7 +95,7 @@ namespace light_controller
         {
             for (int i = 0; i < 5; i++)
             {
-                if (e.Source == dataBanks[i].bankButton)
+                if (e.Source == dataBanks[i].bankButton && e.Data.GetDataPresent(typeof(DataBank)))
                 {
                     changeBank(i);
                     copyBank((DataBank)e.Data.GetData(typeof(DataBank)), dataBanks[i]);
@@ -268,6 +268,7 @@ namespace light_controller
             sp.DataBits = 8;
             sp.StopBits = StopBits.Two;
             sp.Parity = Parity.None;
+            sp.ReadTimeout = 500;
 
             dispatcherTimer.Tick += dispatcherTimer_Tick;
             dispatcherTimer.Interval = new TimeSpan(0, 0, 0, 0, 50);
@@ -313,7 +314,7 @@ namespace light_controller
 
         private void WriteButton_Click(object sender, RoutedEventArgs e)
         {
-            sp.Write("e");
+            if (sp.IsOpen) sp.Write("e");
         }
 
         private void SaveButton_Click(object sender, RoutedEventArgs e)
@@ -329,7 +330,13 @@ namespace light_controller
         {
             if (openFileDialog.ShowDialog() == true)
             {
-                SetAllBytes(File.ReadAllBytes(openFileDialog.FileName));
+                byte[] fileBytes = File.ReadAllBytes(openFileDialog.FileName);
+                if (fileBytes.Length < 205)
+                {
+                    MessageBox.Show("This file holds fewer than the 205 bytes of a light sequence.");
+                    return;
+                }
+                SetAllBytes(fileBytes);
                 for(int bank = 0; bank < 5; bank++)
                 {
                     for(int channel = 0; channel < 8; channel++)
@@ -345,17 +352,32 @@ namespace light_controller
             // The button's caption is what holds the connected or disconnected state.
             if (connectButton.Content.Equals("Connect"))
             {
-                sp.PortName = portBox.Text;
-                sp.Open();
+                try
+                {
+                    sp.PortName = portBox.Text;
+                    sp.Open();
+                }
+                catch (Exception ex) when (ex is ArgumentException || ex is UnauthorizedAccessException || ex is IOException)
+                {
+                    MessageBox.Show("The port could not be opened. " + ex.Message);
+                    return;
+                }
                 connectButton.Background = new SolidColorBrush(Color.FromArgb(255, 0, 122, 204));
                 connectButton.Content = "Disconnect";
                 sp.DiscardInBuffer();
-                while(sp.BytesToRead < 2) sp.Write("a");
+                // Asks for a reading every 100 ms, for up to three seconds, until the device answers.
+                for (int tries = 0; tries < 30 && sp.BytesToRead < 2; tries++)
+                {
+                    sp.Write("a");
+                    Thread.Sleep(100);
+                }
                 // Waits for the device's reply to the "a" request to finish arriving, then
                 // discards it so the following read starts clean.
                 Thread.Sleep(100);
                 sp.DiscardInBuffer();
-                SetAllBytes(ReadDevice());
+                byte[] deviceBytes = ReadDevice();
+                if (deviceBytes == null) return;
+                SetAllBytes(deviceBytes);
                 for(int bank = 0; bank < 5; bank++)
                 {
                     for(int channel = 0; channel < 8; channel++)
@@ -390,22 +412,16 @@ namespace light_controller
         }
 
         /// <summary>
-        /// Sends the "c" request and blocks, spinning, until all 205 bytes have arrived. The poll
-        /// timer is stopped meanwhile so its requests do not mix with this reply.
+        /// Sends the "c" request and blocks until all 205 bytes have arrived, or returns null when the
+        /// device does not reply. The poll timer is stopped meanwhile so its requests do not mix with
+        /// this reply.
         /// </summary>
         private byte[] ReadDevice()
         {
             byte[] bytes = new byte[205];
 
             dispatcherTimer.Stop();
-            sp.DiscardInBuffer();
-            sp.Write("c");
-
-            while (sp.BytesToRead < 205)
-            {
-
-            }
-            sp.Read(bytes, 0, 205);
+            if (!requestFromDevice("c", bytes)) return null;
             dispatcherTimer.Start();
 
             return bytes;
@@ -418,10 +434,47 @@ namespace light_controller
         private void WriteDevice(byte[] b)
         {
             dispatcherTimer.Stop();
-            sp.DiscardInBuffer();
-            sp.Write("d");
-            sp.Write(b, 0, b.Length);
+            try
+            {
+                sp.DiscardInBuffer();
+                sp.Write("d");
+                sp.Write(b, 0, b.Length);
+            }
+            catch (IOException ex)
+            {
+                // Disconnects the same way the button does.
+                connectButton_Click(connectButton, null);
+                MessageBox.Show("The device is gone and has been disconnected. " + ex.Message);
+                return;
+            }
             dispatcherTimer.Start();
+        }
+
+        /// <summary>
+        /// Clears the input buffer, sends a one-letter request and reads reply.Length bytes of its
+        /// answer. When the device does not answer within the read timeout, or is gone, it is
+        /// disconnected and false is returned.
+        /// </summary>
+        private bool requestFromDevice(string request, byte[] reply)
+        {
+            try
+            {
+                sp.DiscardInBuffer();
+                sp.Write(request);
+                int count = 0;
+                while (count < reply.Length)
+                {
+                    count += sp.Read(reply, count, reply.Length - count);
+                }
+                return true;
+            }
+            catch (Exception ex) when (ex is TimeoutException || ex is IOException)
+            {
+                // Disconnects the same way the button does.
+                connectButton_Click(connectButton, null);
+                MessageBox.Show("The device did not reply and has been disconnected. " + ex.Message);
+                return false;
+            }
         }
 
         private void dispatcherTimer_Tick(object sender, EventArgs e)
@@ -433,22 +486,10 @@ namespace light_controller
                 // The input buffer is cleared before each request so the two bytes read belong to
                 // this request. Each reply is read as a little-endian Int16 and shown on a bar
                 // whose range is 1000 to 2000.
-                sp.DiscardInBuffer();
-                sp.Write("a");
-                while (sp.BytesToRead < 2)
-                {
-
-                }
-                sp.Read(buffer, 0, 2);
+                if (!requestFromDevice("a", buffer)) return;
                 Bar1.Value = BitConverter.ToInt16(buffer, 0);
 
-                sp.DiscardInBuffer();
-                sp.Write("b");
-                while (sp.BytesToRead < 2)
-                {
-
-                }
-                sp.Read(buffer, 0, 2);
+                if (!requestFromDevice("b", buffer)) return;
                 Bar2.Value = BitConverter.ToInt16(buffer, 0);
 
                 if (AutoCheckBox.IsChecked.Value)

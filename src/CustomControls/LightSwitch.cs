@@ -37,21 +37,26 @@ namespace light_controller.CustomControls
             this.lce = lce;
             CornerRadius = new CornerRadius(4);
             Margin = new Thickness(1);
-            MouseMove += LightSwitch_MouseMove;
+            MouseEnter += LightSwitch_MouseEnter;
             MouseDown += LightSwitch_MouseDown;
         }
 
         private void LightSwitch_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            IsChecked = !IsChecked;
+            // A right press turns the switch off, as a right drag does; a left press toggles it.
+            if (e.ChangedButton == MouseButton.Right)
+                IsChecked = false;
+            else
+                IsChecked = !IsChecked;
             lce.updateDataFromButtons();
         }
 
         /// <summary>
         /// Dragging across switches paints them: holding the right button, or the left button with
-        /// left Ctrl, turns them off, and holding the left button alone turns them on.
+        /// left Ctrl, turns them off, and holding the left button alone turns them on. Each switch is
+        /// painted as the pointer enters it, so moving within the pressed switch keeps its toggle.
         /// </summary>
-        private void LightSwitch_MouseMove(object sender, MouseEventArgs e)
+        private void LightSwitch_MouseEnter(object sender, MouseEventArgs e)
         {
             if (e.RightButton == MouseButtonState.Pressed)
             {
