@@ -234,11 +234,11 @@ namespace light_controller
         /// <summary>
         /// Polls the two input readings and, when Auto is on, picks the bank. Runs every 50 ms.
         /// </summary>
-        DispatcherTimer dispatcherTimer = new DispatcherTimer(DispatcherPriority.Render);
+        DispatcherTimer pollTimer = new DispatcherTimer(DispatcherPriority.Render);
         /// <summary>
         /// Sends the whole 205-byte data set to the device every 50 ms while the port is open.
         /// </summary>
-        DispatcherTimer dispatcherTimer1 = new DispatcherTimer(DispatcherPriority.Render);
+        DispatcherTimer sendTimer = new DispatcherTimer(DispatcherPriority.Render);
         SerialPort sp = new SerialPort();
         DataSet dataSet = new DataSet();
         SaveFileDialog saveFileDialog = new SaveFileDialog();
@@ -270,11 +270,11 @@ namespace light_controller
             sp.Parity = Parity.None;
             sp.ReadTimeout = 500;
 
-            dispatcherTimer.Tick += dispatcherTimer_Tick;
-            dispatcherTimer.Interval = new TimeSpan(0, 0, 0, 0, 50);
+            pollTimer.Tick += pollTimer_Tick;
+            pollTimer.Interval = new TimeSpan(0, 0, 0, 0, 50);
 
-            dispatcherTimer1.Tick += dispatcherTimer1_Tick;
-            dispatcherTimer1.Interval = new TimeSpan(0, 0, 0, 0, 50);
+            sendTimer.Tick += sendTimer_Tick;
+            sendTimer.Interval = new TimeSpan(0, 0, 0, 0, 50);
 
             for (int bank = 0; bank < 5; bank++)
             {
@@ -386,16 +386,16 @@ namespace light_controller
                     }
                 }
                 Thread.Sleep(50);
-                dispatcherTimer1.Start();
-                dispatcherTimer.Start();
+                sendTimer.Start();
+                pollTimer.Start();
             }
             else
             {
                 connectButton.Content = "Connect";
                 connectButton.Background = new SolidColorBrush(Color.FromArgb(255, 32, 32, 32));
                 sp.Close();
-                dispatcherTimer1.Stop();
-                dispatcherTimer.Stop();
+                sendTimer.Stop();
+                pollTimer.Stop();
             }
 
             Console.WriteLine("Hallo?");
@@ -420,9 +420,9 @@ namespace light_controller
         {
             byte[] bytes = new byte[205];
 
-            dispatcherTimer.Stop();
+            pollTimer.Stop();
             if (!requestFromDevice("c", bytes)) return null;
-            dispatcherTimer.Start();
+            pollTimer.Start();
 
             return bytes;
         }
@@ -433,7 +433,7 @@ namespace light_controller
         /// </summary>
         private void WriteDevice(byte[] b)
         {
-            dispatcherTimer.Stop();
+            pollTimer.Stop();
             try
             {
                 sp.DiscardInBuffer();
@@ -447,7 +447,7 @@ namespace light_controller
                 MessageBox.Show("The device is gone and has been disconnected. " + ex.Message);
                 return;
             }
-            dispatcherTimer.Start();
+            pollTimer.Start();
         }
 
         /// <summary>
@@ -477,7 +477,7 @@ namespace light_controller
             }
         }
 
-        private void dispatcherTimer_Tick(object sender, EventArgs e)
+        private void pollTimer_Tick(object sender, EventArgs e)
         {
             byte[] buffer = new byte[2];
 
@@ -516,7 +516,7 @@ namespace light_controller
             }
         }
 
-        private void dispatcherTimer1_Tick(object sender, EventArgs e)
+        private void sendTimer_Tick(object sender, EventArgs e)
         {
             if(sp.IsOpen) WriteDevice(GetAllBytes());
         }
