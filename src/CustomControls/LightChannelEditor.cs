@@ -38,7 +38,7 @@ namespace light_controller.CustomControls
 
 
         Label label;
-        public Label pl;
+        public Label percentageLabel;
         Grid grid;
         public CircularSLider brightness, smoothing;
 
@@ -56,7 +56,7 @@ namespace light_controller.CustomControls
         {
             label = Template.FindName("ChannelLabel", this) as Label;
             grid = Template.FindName("MainGrid", this) as Grid;
-            pl = Template.FindName("PercentageLabel", this) as Label;
+            percentageLabel = Template.FindName("PercentageLabel", this) as Label;
             smoothing = Template.FindName("Smoothing", this) as CircularSLider;
             brightness = Template.FindName("Brightness", this) as CircularSLider;
 
@@ -72,21 +72,21 @@ namespace light_controller.CustomControls
                 buttons.Add(s);
             }
 
-            BitmapImage bm = new BitmapImage();
-            bm.BeginInit();
-            bm.UriSource = new Uri("/Resources/bright.png", UriKind.Relative);
-            bm.EndInit();
+            BitmapImage brightnessImage = new BitmapImage();
+            brightnessImage.BeginInit();
+            brightnessImage.UriSource = new Uri("/Resources/bright.png", UriKind.Relative);
+            brightnessImage.EndInit();
             brightness.PathFill = new SolidColorBrush(Color.FromArgb(255, 10, 10, 10));
-            brightness.Image = bm;
+            brightness.Image = brightnessImage;
             brightness.BarThickness = 5;
             brightness.Value = 100;
 
-            BitmapImage bm1 = new BitmapImage();
-            bm1.BeginInit();
-            bm1.UriSource = new Uri("/Resources/iron.png", UriKind.Relative);
-            bm1.EndInit();
+            BitmapImage smoothingImage = new BitmapImage();
+            smoothingImage.BeginInit();
+            smoothingImage.UriSource = new Uri("/Resources/iron.png", UriKind.Relative);
+            smoothingImage.EndInit();
             smoothing.PathFill = new SolidColorBrush(Color.FromArgb(255, 10, 10, 10));
-            smoothing.Image = bm1;
+            smoothing.Image = smoothingImage;
             smoothing.BarThickness = 5;
 
             updateButtonsFromData();
