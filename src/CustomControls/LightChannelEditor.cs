@@ -120,7 +120,7 @@ namespace light_controller.CustomControls
 
                 // Uses the same mapping as updateDataFromButtons, so reading the buttons back
                 // after writing them gives the same bits.
-                if((dataBytes[index] & (byte)(1 << bit)) > 0)
+                if((dataBytes[index] & (1 << bit)) > 0)
                 {
                     buttons[i].IsChecked = true;
                     
