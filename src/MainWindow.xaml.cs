@@ -208,19 +208,15 @@ namespace light_controller
         /// </summary>
         public void copyBank(DataBank from, DataBank to)
         {
-            float f = from.speedSlider.Value;
-            to.speedSlider.Value = f;
+            to.speedSlider.Value = from.speedSlider.Value;
 
             for (int channel = 0; channel < 8; channel++)
             {
-                f = from.lightChannels[channel].editor.smoothing.Value;
-                to.lightChannels[channel].editor.smoothing.Value = f;
-                f = from.lightChannels[channel].editor.brightness.Value;
-                to.lightChannels[channel].editor.brightness.Value = f;
-                for(int color = 0; color < 3; color++)
+                to.lightChannels[channel].editor.smoothing.Value = from.lightChannels[channel].editor.smoothing.Value;
+                to.lightChannels[channel].editor.brightness.Value = from.lightChannels[channel].editor.brightness.Value;
+                for(int index = 0; index < 3; index++)
                 {
-                    byte b = from.lightChannels[channel].editor.dataBytes[color];
-                    to.lightChannels[channel].editor.dataBytes[color] = b;
+                    to.lightChannels[channel].editor.dataBytes[index] = from.lightChannels[channel].editor.dataBytes[index];
 
                 }
                 to.lightChannels[channel].editor.updateButtonsFromData();
